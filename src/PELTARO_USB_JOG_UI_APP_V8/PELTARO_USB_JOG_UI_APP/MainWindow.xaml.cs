@@ -1,0 +1,786 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.IO.Ports;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Collections.Generic;
+using Microsoft.Win32;
+using System.Xml.Serialization;
+using System.Diagnostics;
+
+namespace DalmeVex
+{
+    //Major Modes
+
+    public enum Mode {Wait, Idle, Seq, SeqUpload, SeqWait, AxisUpload, AxisWait};
+
+
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window, IDisposable
+    {
+        public bool upload_mode;
+
+        public bool seq_upload_mode;
+
+        public Upload_Ser upload_serial;
+        public bool connected = false;
+        public Mode mode = Mode.Wait;
+
+        public string selectedPort = "COM1";
+        public List<Axis> axis_list = new List<Axis>();
+        public Axis_state axis_params = new Axis_state();
+
+        public List<Seq> seq_list = new List<Seq>();
+        public Seq_state sequence_state = new Seq_state();
+
+        public int jog_functionality_version = 1;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            comboBox.Items.Clear();
+            var ports = SerialPort.GetPortNames();
+            List<String> strings = new List<String>();
+            for (int i = 0; i < ports.Length; i++)
+            {
+                strings.Add(ports[i]);
+            }
+            foreach (String port in strings) comboBox.Items.Add(port);
+            {
+
+                for (int i = 0; i < 8; i++)
+                {
+                    Axis jog_axis = new Axis();
+                    jog_axis.address = i + 1;
+                    jog_axis.min_speed = 0;
+                    jog_axis.max_speed = 0;
+                    jog_axis.default_speed = 0;
+                    jog_axis.ccw_limit = 0;
+                    jog_axis.cw_limit = 0;
+                    jog_axis.deceleration = 0;
+                    jog_axis.acceleration = 0;
+                    axis_list.Add(jog_axis);
+                    axis_params.axes[i] = jog_axis;
+                }
+                axis_param_list.ItemsSource = axis_list;
+                download_button.IsEnabled = false;
+                upload_button.IsEnabled = false;
+
+                for (int i = 0; i < 16; i++)
+                {
+                    Seq seq = new Seq();
+                    seq.Seq_no = i + 1;
+                    seq.Axis = ((i / 4) + 1).ToString();
+                    seq.Cmd = "FP";
+                    seq.Value = "";
+                    seq_list.Add(seq);
+                    sequence_state.sequences[i] = seq;
+                }
+                seq_param_list.ItemsSource = seq_list;
+                seq_download_button.IsEnabled = false;
+                seq_upload_button.IsEnabled = false;
+                exit_axis_mode_button.IsEnabled = false;
+                return_to_main_tab_button.IsEnabled = false;
+            }
+        }
+
+        // Initiate Axis Mode
+
+        private void initiate_upload_mode_button_Click(object sender, RoutedEventArgs e)
+        {
+            string[] ports = SerialPort.GetPortNames();
+                string selSerialPort = null;
+                bool found = false;
+                if (connected == false) // Connect
+                {
+                    if (comboBox.SelectedValue != null) selSerialPort = comboBox.SelectedValue.ToString();
+                    else
+                    {
+                        for (int i = 0; i < ports.Length; i++)
+                        {
+                            if (ports[i] == selSerialPort) found = true;
+                        }
+                    }
+                    if ((selSerialPort != null) || found)
+                    {
+                        upload_serial = new Upload_Ser(selSerialPort, this);
+                        //		grab the number selected and set the port name appropriately!!
+                        if (!upload_serial.serPort.IsOpen)
+                        { // only if the serial port isnt in use!
+                            upload_serial.serPort.PortName = selSerialPort;
+                            upload_serial.serPort.Open();
+                        }
+                        if (upload_serial.serPort.IsOpen)
+                        {
+                            upload_serial.ack_received = false;
+                            port_write("<CISUP>");
+                            Thread.Sleep(1000);
+                            if (upload_serial.ack_received)
+                            {
+                                upload_mode = true;
+                                status_label1.Background = new SolidColorBrush(Colors.Red);
+                                status_label1.Content = "Axis mode enabled";
+                                upload_serial.ack_received = false;
+                                download_button.IsEnabled = true;
+                                upload_button.IsEnabled = true;
+                                  
+                                initiate_upload_mode_button.Content = "Disconnect";
+                                connected = true;
+                                mode = Mode.AxisWait;
+                                exit_axis_mode_button.IsEnabled = true;
+                                initiate_seq_mode_button.IsEnabled = false;
+                                this.Dispatcher.Invoke((Action)(() =>
+                                {
+                                    PELTAROTabs1.SelectedIndex = 1;
+                                }));              
+                            }
+                            else upload_serial.serPort.Close();
+                        }
+                    }
+                    //		if no port selected, tell the user to select one				
+                    else
+                    {
+                        MessageBox.Show("Select a valid COM port.", "Jog Upload App");
+                        upload_mode = false;
+                    }
+                } 
+                else	// Disconnect
+                {
+                   axis_mode_exit();
+                }
+        }
+
+        private void axis_mode_exit()
+        {
+            if (upload_mode) port_write("<CISDN>");
+            if (upload_serial != null)
+            {
+                if (upload_serial.serPort.IsOpen) upload_serial.serPort.Close();
+                upload_serial.Dispose();
+            }
+            initiate_upload_mode_button.Content = "Initiate Axis Upload Mode";
+            connected = false;
+            initiate_upload_mode_button.IsEnabled = true;
+            initiate_seq_mode_button.IsEnabled = true;
+            status_label1.Background = new SolidColorBrush(Colors.Yellow);
+            status_label1.Content = "Jog Unit Not Connected";
+            mode = Mode.Wait;
+            upload_button.IsEnabled = false;
+            download_button.IsEnabled = false;
+            exit_axis_mode_button.IsEnabled = false;
+        }
+
+
+
+        private void check_axes_button_event(object sender, RoutedEventArgs e)
+        {
+            check_axes();
+        }
+
+        private void exit_axis_mode_button_Click(object sender, RoutedEventArgs e)
+        {
+            axis_mode_exit();
+        }
+
+
+
+        private void param_file_open(object sender, RoutedEventArgs e)
+        {
+            if (mode == Mode.AxisWait)
+            {
+                var dlg = new OpenFileDialog();
+                dlg.FileName = "default"; // Default file name
+                dlg.DefaultExt = ".jog"; // Default file extension
+                dlg.Filter = "Config documents (.jog)|*.jog"; // Filter files by extension
+
+                // Show open file dialog box
+                bool? result = dlg.ShowDialog();
+
+                // Process open file dialog box results
+                if (result == true)
+                {
+                    // Load document
+                    string filename = (dlg.FileName);
+                    var serializer = new XmlSerializer(typeof(Axis_state));
+                    var reader = new StreamReader(filename);
+                    axis_params = (Axis_state)serializer.Deserialize(reader);
+                    reader.Close();
+                }
+
+                for (int i = 0; i < 8; i++)
+                {
+                    axis_list[i].min_speed = axis_params.axes[i].min_speed;
+                    axis_list[i].max_speed = axis_params.axes[i].max_speed;
+                    axis_list[i].default_speed = axis_params.axes[i].default_speed;
+                    axis_list[i].ccw_limit = axis_params.axes[i].ccw_limit;
+                    axis_list[i].cw_limit = axis_params.axes[i].cw_limit;
+                    axis_list[i].deceleration = axis_params.axes[i].deceleration;
+                    axis_list[i].acceleration = axis_params.axes[i].acceleration;
+                }
+                axis_param_list.ItemsSource = null;
+                axis_param_list.ItemsSource = axis_list;
+            }
+            else if (mode == Mode.SeqWait)
+            {
+                var dlg = new OpenFileDialog();
+                dlg.FileName = "default"; // Default file name
+                dlg.DefaultExt = ".seq"; // Default file extension
+                dlg.Filter = "Config documents (.seq)|*.seq"; // Filter files by extension
+
+                // Show open file dialog box
+                bool? result = dlg.ShowDialog();
+
+                // Process open file dialog box results
+                if (result == true)
+                {
+                    // Load document
+                    string filename = (dlg.FileName);
+                    var serializer = new XmlSerializer(typeof(Seq_state));
+                    var reader = new StreamReader(filename);
+                    sequence_state = (Seq_state)serializer.Deserialize(reader);
+                    reader.Close();
+                }
+                for (int i = 0; i < 16; i++)
+                {
+                    seq_list[i].Seq_no = sequence_state.sequences[i].Seq_no;
+                    seq_list[i].Axis = sequence_state.sequences[i].Axis;
+                    seq_list[i].Cmd = sequence_state.sequences[i].Cmd;
+                    seq_list[i].Value = sequence_state.sequences[i].Value;
+                    seq_list[i].Speed = sequence_state.sequences[i].Speed;
+                }
+                seq_param_list.ItemsSource = null;
+                seq_param_list.ItemsSource = seq_list;
+            }
+            else
+            {
+                MessageBox.Show("Files can only be opened when in the appropriate mode", "File Open Message");
+            }
+        }
+
+        private void param_file_save(object sender, RoutedEventArgs e)
+        {
+            if (mode == Mode.AxisWait)
+            {
+                var dlg = new SaveFileDialog();
+                dlg.FileName = "default"; // Default file name
+                dlg.DefaultExt = ".jog"; // Default file extension
+                dlg.Filter = "Config documents (.jog)|*.jog"; // Filter files by extension
+                // Show save file dialog box
+                bool? result = dlg.ShowDialog();
+
+                for (int i = 0; i < 8; i++)
+                {
+                    axis_params.axes[i].address = i + 1;
+                    axis_params.axes[i].min_speed = axis_list[i].min_speed;
+                    axis_params.axes[i].max_speed = axis_list[i].max_speed;
+                    axis_params.axes[i].default_speed = axis_list[i].default_speed;
+                    axis_params.axes[i].ccw_limit = axis_list[i].ccw_limit;
+                    axis_params.axes[i].cw_limit = axis_list[i].cw_limit;
+                    axis_params.axes[i].deceleration = axis_list[i].deceleration;
+                    axis_params.axes[i].acceleration = axis_list[i].acceleration;
+                }
+
+                // Process save file dialog box results
+                if (result == true)
+                {
+                    // Save document
+                    string filename = (dlg.FileName);
+
+                    var serializer = new XmlSerializer(typeof(Axis_state));
+
+                    using (TextWriter writer = new StreamWriter(filename))
+                    {
+                        serializer.Serialize(writer, axis_params);
+                    }
+
+                }
+
+            }
+            else if (mode == Mode.SeqWait)
+            {
+                var dlg = new SaveFileDialog();
+                dlg.FileName = "default"; // Default file name
+                dlg.DefaultExt = ".seq"; // Default file extension
+                dlg.Filter = "Config documents (.seq)|*.seq"; // Filter files by extension
+                // Show save file dialog box
+                bool? result = dlg.ShowDialog();
+
+                for (int i = 0; i < 16; i++)
+                {
+                    sequence_state.sequences[i].Seq_no = seq_list[i].Seq_no;
+                    sequence_state.sequences[i].Axis = seq_list[i].Axis;
+                    sequence_state.sequences[i].Cmd = seq_list[i].Cmd;
+                    sequence_state.sequences[i].Value = seq_list[i].Value;
+                    sequence_state.sequences[i].Speed = seq_list[i].Speed;
+                }
+
+                // Process save file dialog box results
+                if (result == true)
+                {
+                    // Save document
+                    string filename = (dlg.FileName);
+
+                    var serializer = new XmlSerializer(typeof(Seq_state));
+
+                    using (TextWriter writer = new StreamWriter(filename))
+                    {
+                        serializer.Serialize(writer, sequence_state);
+                    }
+                }
+                // Write the sequence data to the sequence data binary file s.sq
+                {
+                    // Process save file dialog box results
+                    if (result == true)
+                    {
+                        // Save document
+                        string filename = (dlg.FileName);
+                        int pos = filename.LastIndexOf('\\');        //This assumes there will be a backslash somewhere
+                        int pos2 = filename.LastIndexOf('/');        //OR a foreward slash!
+                        string seq_filename = ("s.sq");
+                        if (pos > pos2)
+                            filename = filename.Substring(0, pos);
+                        else if (pos2 < pos)
+                            filename = filename.Substring(0, pos2);
+                        using (FileStream fs = File.OpenWrite(filename + "\\" + seq_filename))
+                        {
+                            fs.WriteByte((byte)(0xdf));   // Binary header for sequence file as ß
+                            for (int i = 0; i < 16; i++)
+                            {
+                                string seq_char = i.ToString("X");
+                                fs.Write(System.Text.Encoding.ASCII.GetBytes(seq_char), 0, 1);
+                                fs.Write(System.Text.Encoding.ASCII.GetBytes(sequence_state.sequences[i].Axis), 0, 1);
+                                fs.Write(System.Text.Encoding.ASCII.GetBytes(sequence_state.sequences[i].Cmd), 0, 2);
+                                fs.Write(System.Text.Encoding.ASCII.GetBytes((sequence_state.sequences[i].Value)
+                                    .PadRight(20, Convert.ToChar(0x5e))),   //^ char
+                                    0, 20);
+                            }
+                            string speed_string = "<Speed>";
+                            fs.Write(System.Text.Encoding.ASCII.GetBytes(speed_string), 0, speed_string.Length);
+                            for (int i = 0; i < 16; i++)
+                            {
+                                fs.Write(System.Text.Encoding.ASCII.GetBytes("<"), 0, 1);
+                                decimal d = sequence_state.sequences[i].Speed;
+                                byte[] mybytes = System.Text.Encoding.ASCII.GetBytes(String.Format("{0:000.00}", d));
+                                fs.Write(mybytes, 0, 6);
+                                fs.Write(System.Text.Encoding.ASCII.GetBytes(">"), 0, 1);
+                            }
+                        }
+
+
+                    }
+
+
+                }       // End of writing the binary sequence data file
+
+
+
+
+            }
+            else
+            {
+                MessageBox.Show("Files can only be saved when in the appropriate mode", "File Save Message");
+            }
+        }
+
+        private char seq_int_to_char (int seq_number)
+        {
+            char rv = '0';
+            switch (seq_number)
+            {
+                case (0):
+                case (1):
+                case (2):
+                case (3):
+                case (4):
+                case (5):
+                case (6):
+                case (7):
+                case (8):
+                case (9):
+                    rv = (char)((int)seq_number + 48);
+                    break;
+                case (10):
+                    rv = ('A');
+                    break;
+                case (11):
+                    rv = ('B');
+                    break;
+                case (12):
+                    rv = ('C');
+                    break;
+                case (13):
+                    rv = ('D');
+                    break;
+                case (14):
+                    rv = ('E');
+                    break;
+                case (15):
+                    rv = ('F');
+                    break;
+            }
+            return rv;
+        }
+
+        private void check_axes()
+        {
+            for (int i = 0; i < 8; i++)
+            {
+                if (axis_list[i].min_speed > 40) axis_list[i].min_speed = 40;
+                if (axis_list[i].max_speed > 40) axis_list[i].max_speed = 40;
+                if (axis_list[i].default_speed > 40) axis_list[i].default_speed = 40;
+
+                if (axis_list[i].ccw_limit < -16777216) axis_list[i].ccw_limit = -16777216;
+                if (axis_list[i].cw_limit > 16777216) axis_list[i].cw_limit = 16777216;
+
+                if (axis_list[i].deceleration > 10944.512) axis_list[i].deceleration = 10944.512;
+                if (axis_list[i].acceleration > 10944.512) axis_list[i].acceleration = 10944.512;
+
+                if (axis_list[i].min_speed < 0) axis_list[i].min_speed = 0;
+                if (axis_list[i].max_speed < 0) axis_list[i].max_speed = 0;
+                if (axis_list[i].default_speed < 0) axis_list[i].default_speed = 0;
+
+                if (axis_list[i].ccw_limit > 0) axis_list[i].ccw_limit = 0;
+                if (axis_list[i].cw_limit < 0) axis_list[i].cw_limit = 0;
+
+                if (axis_list[i].deceleration < 0) axis_list[i].deceleration = 0;
+                if (axis_list[i].acceleration < 0) axis_list[i].acceleration = 0;
+
+                axis_list[i].min_speed = 0.2 * Math.Floor(axis_list[i].min_speed / 0.2);
+                axis_list[i].max_speed = 0.2 * Math.Floor((axis_list[i].max_speed) / 0.2);
+                double temp = (axis_list[i].default_speed) / 0.2;
+                axis_list[i].default_speed = 0.2 * Math.Floor(temp);
+
+                axis_list[i].deceleration = 0.167 * Math.Floor(axis_list[i].deceleration / 0.167);
+                axis_list[i].acceleration = 0.167 * Math.Floor(axis_list[i].acceleration / 0.167);
+
+            }
+            axis_param_list.ItemsSource = null;
+            axis_param_list.ItemsSource = axis_list;
+        }
+
+        // Event handler for app exit
+        private void app_closing(object sender, CancelEventArgs e)
+        {
+            if (upload_mode && upload_serial != null &&
+                upload_serial.serPort.IsOpen == true) port_write("<CISDN>");
+            if (upload_serial != null && upload_serial.serPort.IsOpen == true) upload_serial.serPort.Close();
+        }
+
+        private void dowload_from_jog_click(object sender, RoutedEventArgs e)
+        {
+
+            mode = Mode.AxisUpload;
+            if (upload_mode)
+            {
+                upload_serial.ack_received = false;
+                Thread.Sleep(250);
+
+                for (int i = 0; i < 8; i++)
+                {
+                    if (upload_serial.ack_received == false) port_write("<C" + (i + 1).ToString() + ">"); //address: 1-8
+                    Thread.Sleep(250);
+
+                    if (upload_serial.ack_received)
+                    {
+                        foreach (Axis s in upload_serial.download_axis_list)
+                        {
+                            axis_list[s.address - 1] = s;
+                        }
+                        upload_serial.download_axis_list.Clear();
+                        upload_serial.ack_received = false;
+                        axis_param_list.ItemsSource = null;
+                        axis_param_list.ItemsSource = axis_list;
+                    }
+                }
+                MessageBox.Show("Download success!", "Jog Upload App");
+            }
+            else MessageBox.Show("Fail. Not in Upload (& Download) mode!", "Jog Upload App");
+            mode = Mode.AxisWait;
+        }
+
+
+
+        private void upload_to_jog_click(object sender, RoutedEventArgs e)
+        {
+            mode = Mode.AxisUpload;
+            check_axes();
+            if (upload_mode)
+            {
+                upload_serial.ack_received = false;
+                for (int i = 0; i < 8; i++)
+                {
+                    byte[] output_bytes = new byte[20], input_bytes = new byte[20];
+                    uint short_value = 0;
+                    short_value = (uint)(axis_list[i].min_speed / 0.2);
+                    output_bytes[0] = (byte)short_value;                   // Minimum Input Speed
+
+                    short_value = 0;
+                    short_value = (uint)(axis_list[i].max_speed / 0.2);
+                    output_bytes[1] = (byte)short_value;                   // Maximum Input Speed
+
+                    short_value = (uint)(axis_list[i].default_speed / 0.2);
+                    output_bytes[2] = (byte)short_value;                   // Default Input Speed
+
+                    int inputValue = (-1)* axis_list[i].ccw_limit;
+                    output_bytes[3] = (byte)(inputValue >> 16);       // Three byte Counter Clockwise Motion Limit
+                    output_bytes[4] = (byte)(inputValue >> 8);
+                    output_bytes[5] = (byte)inputValue;
+
+                    inputValue = axis_list[i].cw_limit;
+                    output_bytes[6] = (byte)(inputValue >> 16);           // Three byte Clockwise Motion Limit
+                    output_bytes[7] = (byte)(inputValue >> 8);
+                    output_bytes[8] = (byte)inputValue;
+
+                    inputValue = (int)(axis_list[i].acceleration / 0.167);
+                    output_bytes[9] = (byte)(inputValue >> 8);           // Acceleration
+                    output_bytes[10] = (byte)inputValue;
+
+                    inputValue = (int)(axis_list[i].deceleration / 0.167);
+                    output_bytes[11] = (byte)(inputValue >> 8);           // Deceleration
+                    output_bytes[12] = (byte)inputValue;
+
+                    //  The next three lines create the address of the axis for the UART to configure
+
+                    input_bytes[0] = 0x3c;  // '<'
+                    input_bytes[1] = (byte)((i + 1) + 48); 
+                    input_bytes[2] = 0x3e;  // '>'
+
+                    // The next line creates the '<' symbol to denote the start of the binary data being transmitted
+
+                    input_bytes[3] = 0x3c;  // '<'
+
+                    for (int j = 0; j < 13; j++)
+                        input_bytes[j + 4] = output_bytes[j];
+                    
+                    input_bytes[17] = 0x3e;  // '>'
+
+                    // The next line creates the carriage return (ends the binary data for the UART to decode and process)
+
+                    input_bytes[18] = 0x0d;
+
+                    port_chars_write(input_bytes, 19);
+
+                    Thread.Sleep(200);
+                }
+                MessageBox.Show("Success.  Parameters uploaded.", "Jog Upload App");
+            }
+            else MessageBox.Show("Fail. Not in Upload mode!", "Jog Upload App");
+            mode = Mode.AxisWait;
+        }
+
+        public void port_write(String msg)
+        {
+            if (upload_serial.serPort.IsOpen) upload_serial.serPort.Write(msg + "\r");
+        }
+
+        public void port_chars_write( byte[] msg,  int len)
+        {
+            if (upload_serial.serPort.IsOpen) upload_serial.serPort.Write(msg, 0, len);
+        }
+
+        private void param_file_about(object sender, RoutedEventArgs e)
+        {
+            AppAboutForm1 appAboutForm1 = new AppAboutForm1();
+            appAboutForm1.Show();   
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                upload_serial.Dispose();
+            }
+        }
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+
+
+
+
+        private void initiate_seq_upload_mode_button_Click(object sender, RoutedEventArgs e)
+        {
+            string[] ports = SerialPort.GetPortNames();
+            string selSerialPort = null;
+            bool found = false;
+            if (connected == false) // Connect
+            {
+                if (comboBox.SelectedValue != null) selSerialPort = comboBox.SelectedValue.ToString();
+                else
+                {
+                    for (int i = 0; i < ports.Length; i++)
+                    {
+                        if (ports[i] == selSerialPort) found = true;
+                    }
+                }
+                if ((selSerialPort != null) || found)
+                {
+                    upload_serial = new Upload_Ser(selSerialPort, this);
+                    //		grab the number selected and set the port name appropriately!!
+                    if (!upload_serial.serPort.IsOpen)
+                    { // only if the serial port isnt in use!
+                        upload_serial.serPort.PortName = selSerialPort;
+                        upload_serial.serPort.Open();
+                    }
+                    if (upload_serial.serPort.IsOpen)
+                    {
+                        upload_serial.seq_ack_received = false;
+                        mode = Mode.SeqWait;
+                        port_write("<SEQUP>");
+                        Thread.Sleep(2000);
+                        if (upload_serial.seq_ack_received)
+                        {
+                            upload_mode = true;
+                            upload_serial.seq_ack_received = false;
+                            seq_download_button.IsEnabled = true;
+                            seq_upload_button.IsEnabled = true;
+                            initiate_seq_mode_button.Content = "Disconnect";
+                            initiate_upload_mode_button.IsEnabled = false;
+                            connected = true;
+                            seq_upload_mode = true;
+                            mode = Mode.SeqWait;
+                            this.Dispatcher.Invoke((Action)(() =>
+                            {
+                                PELTAROTabs1.SelectedIndex = 2;
+                            }));              
+
+                        }
+                        else
+                        {
+                            upload_serial.serPort.Close();
+                            mode = Mode.Wait;
+                        }
+                    }
+                }
+                //		if no port selected, tell the user to select one				
+                else
+                {
+                    MessageBox.Show("Select a valid COM port.", "Seq Upload App");
+                    upload_mode = false;
+                }
+            }
+            else	// Disconnect
+            {
+                seq_mode_exit();
+            }
+        }
+
+        private void return_to_main_tab_button_Click(object sender, RoutedEventArgs e)
+        {
+            seq_mode_exit();
+        }
+        private void seq_mode_exit()
+        {
+            if (seq_upload_mode == true) port_write("<SEQDN>");
+            if (upload_serial != null)
+            {
+                if (upload_serial.serPort.IsOpen) upload_serial.serPort.Close();
+                upload_serial.Dispose();
+            }
+            initiate_seq_mode_button.Content = "Initiate Sequence Upload Mode";
+            connected = false;
+            mode = Mode.Wait;
+            seq_upload_mode = false;
+            seq_download_button.IsEnabled = false;
+            seq_upload_button.IsEnabled = false;
+            initiate_upload_mode_button.IsEnabled = true;
+            return_to_main_tab_button.IsEnabled = false;            
+        }
+
+
+        private void seq_upload_to_jog_click(object sender, RoutedEventArgs e)
+        {
+            mode = Mode.SeqUpload;
+            if (upload_mode)
+            {
+                upload_serial.seq_ack_received = false;
+                for (int i = 0; i < 16; i++)
+                {
+                    byte[] seq_output = new byte[50], seq_input = new byte[50];
+
+                    int seq_index = 5;
+                    int length = 0;
+
+                    seq_input[0] = 0x3c;    // '<'
+                    seq_input[1] = (byte)seq_int_to_char(i);   // Sequence number 0 to F 
+                    seq_input[2] = (byte)seq_list[i].Axis[0];                                // Jog Axis 1 to 8 
+                    seq_input[3] = (byte)seq_list[i].Cmd[0];// Jog command
+                    seq_input[4] = (byte)seq_list[i].Cmd[1];
+                    
+                    for (int j = 0; j < seq_list[i].Value.Length; j++ )
+                    {
+                        seq_input[5 + j] = (byte)seq_list[i].Value[j];
+                        ++seq_index;
+                    }
+
+                    for (int j=0; j<(20 - seq_list[i].Value.Length); j++)
+                    {
+                        seq_input[seq_index++] = 0;
+                    }
+
+                    seq_input[seq_index++] = 0x3e;  // '>'
+
+                    // Copy to the speed for the sequence
+                    seq_input[seq_index++] = 0x3c;  // '<'
+
+                    string temp_speed = seq_list[i].Speed.ToString("000.00");
+                    length = temp_speed.Length;
+                    if (length > 6) length = 6; // Send at most 6 speed chars
+                    for (int j = 0; j < length; j++)
+                        seq_input[seq_index++] = (byte)temp_speed[j];
+                    
+                    seq_input[seq_index++] = 0x3e;  // '>'
+                    seq_input[seq_index++] = 0x0d;
+
+                    port_chars_write(seq_input, seq_index);
+                    
+
+                    Thread.Sleep(200);
+                }
+                MessageBox.Show("Success.  Sequences uploaded.", "Seq Upload App");
+            }
+            else MessageBox.Show("Fail. Not in Upload mode!", "Seq Upload App");
+            mode = Mode.SeqWait;            
+        }
+
+
+        private void seq_download_from_jog_click(object sender, RoutedEventArgs e)
+        {
+            mode = Mode.SeqUpload;
+            if (seq_upload_mode)
+            {
+                upload_serial.seq_ack_received = false;
+                for (int i = 0; i < 16; i++)
+                {
+                    String seq_letter = seq_int_to_char(i).ToString();
+                    port_write("<S" + seq_letter + ">");  //seq_address: 0-9, A-F (sequence list number)
+                    Thread.Sleep(200);
+
+                    if (upload_serial.seq_ack_received)
+                    {
+                        foreach (Seq s in upload_serial.download_seq_list)
+                        {
+                            seq_list[s.Seq_no - 1] = s;
+                        }
+                        upload_serial.download_seq_list.Clear();
+                        upload_serial.seq_ack_received = false;
+                        seq_param_list.ItemsSource = null;
+                        seq_param_list.ItemsSource = seq_list;
+                    }
+                }
+                MessageBox.Show("Download success!", "Seq Upload App");
+            }
+            else MessageBox.Show("Fail. Not in Upload (& Download) mode!", "Seq Upload App");
+            mode = Mode.SeqWait;
+        }
+    }
+
+}

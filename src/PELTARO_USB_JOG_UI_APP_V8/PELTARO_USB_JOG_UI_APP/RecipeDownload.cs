@@ -30,6 +30,16 @@ namespace DalmeVex
 
     }
 
+    public class Axis_state
+    {
+        public Axis[] axes = new Axis[8];   // the 8 jog axes, saved to and opened from a .jog file
+    }
+
+    public class Seq_state
+    {
+        public Seq[] sequences = new Seq[16];   // the 16 sequencer steps, saved to and opened from a .seq file
+    }
+
     public class Upload_cmd
     {
         public const string usb_upload_command = "<CISUP>";

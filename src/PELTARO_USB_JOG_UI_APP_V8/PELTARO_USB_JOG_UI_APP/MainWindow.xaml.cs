@@ -118,6 +118,7 @@ namespace DalmeVex
                         if (upload_serial.serPort.IsOpen)
                         {
                             upload_serial.ack_received = false;
+                            mode = Mode.Idle;
                             port_write("<CISUP>");
                             Thread.Sleep(1000);
                             if (upload_serial.ack_received)
@@ -344,7 +345,7 @@ namespace DalmeVex
                         string seq_filename = ("s.sq");
                         if (pos > pos2)
                             filename = filename.Substring(0, pos);
-                        else if (pos2 < pos)
+                        else if (pos2 > pos)
                             filename = filename.Substring(0, pos2);
                         using (FileStream fs = File.OpenWrite(filename + "\\" + seq_filename))
                         {
@@ -647,6 +648,7 @@ namespace DalmeVex
                             connected = true;
                             seq_upload_mode = true;
                             mode = Mode.SeqWait;
+                            return_to_main_tab_button.IsEnabled = true;
                             this.Dispatcher.Invoke((Action)(() =>
                             {
                                 PELTAROTabs1.SelectedIndex = 2;

@@ -113,7 +113,14 @@ namespace DalmeVex
                         if (!upload_serial.serPort.IsOpen)
                         { // only if the serial port isnt in use!
                             upload_serial.serPort.PortName = selSerialPort;
-                            upload_serial.serPort.Open();
+                            try
+                            {
+                                upload_serial.serPort.Open();
+                            }
+                            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                            {   // the port is in use by another program or was unplugged
+                                MessageBox.Show(ex.Message, "Jog Upload App");
+                            }
                         }
                         if (upload_serial.serPort.IsOpen)
                         {
@@ -354,8 +361,8 @@ namespace DalmeVex
                             {
                                 string seq_char = i.ToString("X");
                                 fs.Write(System.Text.Encoding.ASCII.GetBytes(seq_char), 0, 1);
-                                fs.Write(System.Text.Encoding.ASCII.GetBytes(sequence_state.sequences[i].Axis), 0, 1);
-                                fs.Write(System.Text.Encoding.ASCII.GetBytes(sequence_state.sequences[i].Cmd), 0, 2);
+                                fs.Write(System.Text.Encoding.ASCII.GetBytes(sequence_state.sequences[i].Axis.PadRight(1, Convert.ToChar(0x5e))), 0, 1);
+                                fs.Write(System.Text.Encoding.ASCII.GetBytes(sequence_state.sequences[i].Cmd.PadRight(2, Convert.ToChar(0x5e))), 0, 2);
                                 fs.Write(System.Text.Encoding.ASCII.GetBytes((sequence_state.sequences[i].Value)
                                     .PadRight(20, Convert.ToChar(0x5e))),   //^ char
                                     0, 20);
@@ -366,7 +373,7 @@ namespace DalmeVex
                             {
                                 fs.Write(System.Text.Encoding.ASCII.GetBytes("<"), 0, 1);
                                 decimal d = sequence_state.sequences[i].Speed;
-                                byte[] mybytes = System.Text.Encoding.ASCII.GetBytes(String.Format("{0:000.00}", d));
+                                byte[] mybytes = System.Text.Encoding.ASCII.GetBytes(String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:000.00}", d));
                                 fs.Write(mybytes, 0, 6);
                                 fs.Write(System.Text.Encoding.ASCII.GetBytes(">"), 0, 1);
                             }
@@ -451,13 +458,14 @@ namespace DalmeVex
                 if (axis_list[i].deceleration < 0) axis_list[i].deceleration = 0;
                 if (axis_list[i].acceleration < 0) axis_list[i].acceleration = 0;
 
-                axis_list[i].min_speed = 0.2 * Math.Floor(axis_list[i].min_speed / 0.2);
-                axis_list[i].max_speed = 0.2 * Math.Floor((axis_list[i].max_speed) / 0.2);
-                double temp = (axis_list[i].default_speed) / 0.2;
+                // round off the division's error first, so that an exact multiple of a unit keeps its last unit
+                axis_list[i].min_speed = 0.2 * Math.Floor(Math.Round(axis_list[i].min_speed / 0.2, 9));
+                axis_list[i].max_speed = 0.2 * Math.Floor(Math.Round((axis_list[i].max_speed) / 0.2, 9));
+                double temp = Math.Round((axis_list[i].default_speed) / 0.2, 9);
                 axis_list[i].default_speed = 0.2 * Math.Floor(temp);
 
-                axis_list[i].deceleration = 0.167 * Math.Floor(axis_list[i].deceleration / 0.167);
-                axis_list[i].acceleration = 0.167 * Math.Floor(axis_list[i].acceleration / 0.167);
+                axis_list[i].deceleration = 0.167 * Math.Floor(Math.Round(axis_list[i].deceleration / 0.167, 9));
+                axis_list[i].acceleration = 0.167 * Math.Floor(Math.Round(axis_list[i].acceleration / 0.167, 9));
 
             }
             axis_param_list.ItemsSource = null;
@@ -517,14 +525,14 @@ namespace DalmeVex
                 {
                     byte[] output_bytes = new byte[20], input_bytes = new byte[20];
                     uint short_value = 0;
-                    short_value = (uint)(axis_list[i].min_speed / 0.2);
+                    short_value = (uint)Math.Round(axis_list[i].min_speed / 0.2, 9);
                     output_bytes[0] = (byte)short_value;                   // Minimum Input Speed
 
                     short_value = 0;
-                    short_value = (uint)(axis_list[i].max_speed / 0.2);
+                    short_value = (uint)Math.Round(axis_list[i].max_speed / 0.2, 9);
                     output_bytes[1] = (byte)short_value;                   // Maximum Input Speed
 
-                    short_value = (uint)(axis_list[i].default_speed / 0.2);
+                    short_value = (uint)Math.Round(axis_list[i].default_speed / 0.2, 9);
                     output_bytes[2] = (byte)short_value;                   // Default Input Speed
 
                     int inputValue = (-1)* axis_list[i].ccw_limit;
@@ -537,11 +545,11 @@ namespace DalmeVex
                     output_bytes[7] = (byte)(inputValue >> 8);
                     output_bytes[8] = (byte)inputValue;
 
-                    inputValue = (int)(axis_list[i].acceleration / 0.167);
+                    inputValue = (int)Math.Round(axis_list[i].acceleration / 0.167, 9);
                     output_bytes[9] = (byte)(inputValue >> 8);           // Acceleration
                     output_bytes[10] = (byte)inputValue;
 
-                    inputValue = (int)(axis_list[i].deceleration / 0.167);
+                    inputValue = (int)Math.Round(axis_list[i].deceleration / 0.167, 9);
                     output_bytes[11] = (byte)(inputValue >> 8);           // Deceleration
                     output_bytes[12] = (byte)inputValue;
 
@@ -629,7 +637,14 @@ namespace DalmeVex
                     if (!upload_serial.serPort.IsOpen)
                     { // only if the serial port isnt in use!
                         upload_serial.serPort.PortName = selSerialPort;
-                        upload_serial.serPort.Open();
+                        try
+                        {
+                            upload_serial.serPort.Open();
+                        }
+                        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                        {   // the port is in use by another program or was unplugged
+                            MessageBox.Show(ex.Message, "Seq Upload App");
+                        }
                     }
                     if (upload_serial.serPort.IsOpen)
                     {
@@ -713,9 +728,9 @@ namespace DalmeVex
 
                     seq_input[0] = 0x3c;    // '<'
                     seq_input[1] = (byte)seq_int_to_char(i);   // Sequence number 0 to F 
-                    seq_input[2] = (byte)seq_list[i].Axis[0];                                // Jog Axis 1 to 8 
-                    seq_input[3] = (byte)seq_list[i].Cmd[0];// Jog command
-                    seq_input[4] = (byte)seq_list[i].Cmd[1];
+                    seq_input[2] = (byte)seq_list[i].Axis.PadRight(1, '\0')[0];                                // Jog Axis 1 to 8 
+                    seq_input[3] = (byte)seq_list[i].Cmd.PadRight(2, '\0')[0];// Jog command, padded like the value when short
+                    seq_input[4] = (byte)seq_list[i].Cmd.PadRight(2, '\0')[1];
                     
                     for (int j = 0; j < seq_list[i].Value.Length; j++ )
                     {
@@ -733,7 +748,7 @@ namespace DalmeVex
                     // Copy to the speed for the sequence
                     seq_input[seq_index++] = 0x3c;  // '<'
 
-                    string temp_speed = seq_list[i].Speed.ToString("000.00");
+                    string temp_speed = seq_list[i].Speed.ToString("000.00", System.Globalization.CultureInfo.InvariantCulture);
                     length = temp_speed.Length;
                     if (length > 6) length = 6; // Send at most 6 speed chars
                     for (int j = 0; j < length; j++)

@@ -163,7 +163,7 @@ namespace DalmeVex
                                 {
                                     result[j][jj - msg_start] = rx_chars[jj];
                                 }
-                                msg_start += char_counter_internal;   // skip past this message
+                                msg_start = char_counter_internal + 1;   // skip past this message and its <CR>
                                 j++;     // eliminate index[i] from being included on next round.
 
                                 if (j == 10)
@@ -179,7 +179,7 @@ namespace DalmeVex
                 {
                     for (int n = 0; n < 1000; n++)
                     {
-                        if (n < char_counter - msg_start - 1)
+                        if (n < char_counter - msg_start)
                         {
                             rx_chars[n] = rx_chars[n + msg_start];
                         }
@@ -189,7 +189,7 @@ namespace DalmeVex
                         }
                     }
                 }
-                char_counter = char_counter - msg_start - 1;
+                char_counter = char_counter - msg_start;
 
                 if (char_counter >= 1000)
                 {
@@ -289,7 +289,7 @@ namespace DalmeVex
                             result[j][jj - msg_start] = rx_chars[jj];
                         }
 
-                        msg_start += char_counter_internal;   // skip past this message
+                        msg_start = char_counter_internal + 1;   // skip past this message and its <CR>
                         j++;     // eliminate index[i] from being included on next round.
 
                         if (j == 10)
@@ -303,7 +303,7 @@ namespace DalmeVex
             {
                 for (int n = 0; n < 1000; n++)
                 {
-                    if (n < char_counter - msg_start - 1)
+                    if (n < char_counter - msg_start)
                     {
                         rx_chars[n] = rx_chars[n + msg_start];
                     }
@@ -313,7 +313,7 @@ namespace DalmeVex
                     }
                 }
             }
-            char_counter = char_counter - msg_start - 1;
+            char_counter = char_counter - msg_start;
 
             if (char_counter >= 1000)
             {
@@ -386,9 +386,9 @@ namespace DalmeVex
                                 if (x - 4 > 0)
                                     rx_seq.Value = System.Text.Encoding.ASCII.GetString(temp_values, 4, x - 4);   // +16777215 - whatever number goes there..
                                 else
-                                    rx_seq.Value = "\0";
+                                    rx_seq.Value = "";
                                 decimal seq_speed; // same as speed down there but usable in the string conversion
-                                if (!decimal.TryParse(System.Text.Encoding.ASCII.GetString(temp_values, 25, 6), out seq_speed)) // <ACCDDDDDDDDDDDDDDDDSXXXXXX,dddddd   Speed data were the "dddddd" (excludes the , character)
+                                if (!decimal.TryParse(System.Text.Encoding.ASCII.GetString(temp_values, 25, 6), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out seq_speed)) // <ACCDDDDDDDDDDDDDDDDSXXXXXX,dddddd   Speed data were the "dddddd" (excludes the , character)
                                     break;
                                 if (rx_seq.Seq_no < 1 || rx_seq.Seq_no > Upload_cmd.num_sequences)
                                     break;

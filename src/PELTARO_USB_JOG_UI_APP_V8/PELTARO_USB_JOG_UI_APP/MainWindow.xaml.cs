@@ -126,7 +126,7 @@ namespace DalmeVex
                         {
                             upload_serial.ack_received = false;
                             mode = Mode.Idle;
-                            port_write("<CISUP>");
+                            port_write(Upload_cmd.usb_upload_command);
                             Thread.Sleep(1000);
                             if (upload_serial.ack_received)
                             {
@@ -165,7 +165,7 @@ namespace DalmeVex
 
         private void axis_mode_exit()
         {
-            if (upload_mode) port_write("<CISDN>");
+            if (upload_mode) port_write(Upload_cmd.usb_upload_terminate);
             if (upload_serial != null)
             {
                 if (upload_serial.serPort.IsOpen) upload_serial.serPort.Close();
@@ -361,11 +361,11 @@ namespace DalmeVex
                             {
                                 string seq_char = i.ToString("X");
                                 fs.Write(System.Text.Encoding.ASCII.GetBytes(seq_char), 0, 1);
-                                fs.Write(System.Text.Encoding.ASCII.GetBytes(sequence_state.sequences[i].Axis.PadRight(1, Convert.ToChar(0x5e))), 0, 1);
-                                fs.Write(System.Text.Encoding.ASCII.GetBytes(sequence_state.sequences[i].Cmd.PadRight(2, Convert.ToChar(0x5e))), 0, 2);
+                                fs.Write(System.Text.Encoding.ASCII.GetBytes(sequence_state.sequences[i].Axis.PadRight(1, (char)Upload_cmd.filler_byte)), 0, 1);
+                                fs.Write(System.Text.Encoding.ASCII.GetBytes(sequence_state.sequences[i].Cmd.PadRight(2, (char)Upload_cmd.filler_byte)), 0, 2);
                                 fs.Write(System.Text.Encoding.ASCII.GetBytes((sequence_state.sequences[i].Value)
-                                    .PadRight(20, Convert.ToChar(0x5e))),   //^ char
-                                    0, 20);
+                                    .PadRight(Upload_cmd.seq_msg_value_part_len, (char)Upload_cmd.filler_byte)),   //^ char
+                                    0, Upload_cmd.seq_msg_value_part_len);
                             }
                             string speed_string = "<Speed>";
                             fs.Write(System.Text.Encoding.ASCII.GetBytes(speed_string), 0, speed_string.Length);
@@ -438,15 +438,15 @@ namespace DalmeVex
         {
             for (int i = 0; i < 8; i++)
             {
-                if (axis_list[i].min_speed > 40) axis_list[i].min_speed = 40;
-                if (axis_list[i].max_speed > 40) axis_list[i].max_speed = 40;
-                if (axis_list[i].default_speed > 40) axis_list[i].default_speed = 40;
+                if (axis_list[i].min_speed > Upload_cmd.min_speed) axis_list[i].min_speed = Upload_cmd.min_speed;
+                if (axis_list[i].max_speed > Upload_cmd.max_speed) axis_list[i].max_speed = Upload_cmd.max_speed;
+                if (axis_list[i].default_speed > Upload_cmd.default_speed) axis_list[i].default_speed = Upload_cmd.default_speed;
 
-                if (axis_list[i].ccw_limit < -16777216) axis_list[i].ccw_limit = -16777216;
-                if (axis_list[i].cw_limit > 16777216) axis_list[i].cw_limit = 16777216;
+                if (axis_list[i].ccw_limit < Upload_cmd.ccw_pos_max) axis_list[i].ccw_limit = Upload_cmd.ccw_pos_max;
+                if (axis_list[i].cw_limit > Upload_cmd.cw_pos_max) axis_list[i].cw_limit = Upload_cmd.cw_pos_max;
 
-                if (axis_list[i].deceleration > 10944.512) axis_list[i].deceleration = 10944.512;
-                if (axis_list[i].acceleration > 10944.512) axis_list[i].acceleration = 10944.512;
+                if (axis_list[i].deceleration > Upload_cmd.deceleration) axis_list[i].deceleration = Upload_cmd.deceleration;
+                if (axis_list[i].acceleration > Upload_cmd.acceleration) axis_list[i].acceleration = Upload_cmd.acceleration;
 
                 if (axis_list[i].min_speed < 0) axis_list[i].min_speed = 0;
                 if (axis_list[i].max_speed < 0) axis_list[i].max_speed = 0;
@@ -459,13 +459,12 @@ namespace DalmeVex
                 if (axis_list[i].acceleration < 0) axis_list[i].acceleration = 0;
 
                 // round off the division's error first, so that an exact multiple of a unit keeps its last unit
-                axis_list[i].min_speed = 0.2 * Math.Floor(Math.Round(axis_list[i].min_speed / 0.2, 9));
-                axis_list[i].max_speed = 0.2 * Math.Floor(Math.Round((axis_list[i].max_speed) / 0.2, 9));
-                double temp = Math.Round((axis_list[i].default_speed) / 0.2, 9);
-                axis_list[i].default_speed = 0.2 * Math.Floor(temp);
+                axis_list[i].min_speed = Upload_cmd.speed_unit * Math.Floor(Math.Round(axis_list[i].min_speed / Upload_cmd.speed_unit, 9));
+                axis_list[i].max_speed = Upload_cmd.speed_unit * Math.Floor(Math.Round((axis_list[i].max_speed) / Upload_cmd.speed_unit, 9));
+                axis_list[i].default_speed = Upload_cmd.speed_unit * Math.Floor(Math.Round((axis_list[i].default_speed) / Upload_cmd.speed_unit, 9));
 
-                axis_list[i].deceleration = 0.167 * Math.Floor(Math.Round(axis_list[i].deceleration / 0.167, 9));
-                axis_list[i].acceleration = 0.167 * Math.Floor(Math.Round(axis_list[i].acceleration / 0.167, 9));
+                axis_list[i].deceleration = Upload_cmd.acc_unit * Math.Floor(Math.Round(axis_list[i].deceleration / Upload_cmd.acc_unit, 9));
+                axis_list[i].acceleration = Upload_cmd.acc_unit * Math.Floor(Math.Round(axis_list[i].acceleration / Upload_cmd.acc_unit, 9));
 
             }
             axis_param_list.ItemsSource = null;
@@ -476,7 +475,7 @@ namespace DalmeVex
         private void app_closing(object sender, CancelEventArgs e)
         {
             if (upload_mode && upload_serial != null &&
-                upload_serial.serPort.IsOpen == true) port_write("<CISDN>");
+                upload_serial.serPort.IsOpen == true) port_write(Upload_cmd.usb_upload_terminate);
             if (upload_serial != null && upload_serial.serPort.IsOpen == true) upload_serial.serPort.Close();
         }
 
@@ -524,15 +523,13 @@ namespace DalmeVex
                 for (int i = 0; i < 8; i++)
                 {
                     byte[] output_bytes = new byte[20], input_bytes = new byte[20];
-                    uint short_value = 0;
-                    short_value = (uint)Math.Round(axis_list[i].min_speed / 0.2, 9);
+                    uint short_value = (uint)Math.Round(axis_list[i].min_speed / Upload_cmd.speed_unit, 9);
                     output_bytes[0] = (byte)short_value;                   // Minimum Input Speed
 
-                    short_value = 0;
-                    short_value = (uint)Math.Round(axis_list[i].max_speed / 0.2, 9);
+                    short_value = (uint)Math.Round(axis_list[i].max_speed / Upload_cmd.speed_unit, 9);
                     output_bytes[1] = (byte)short_value;                   // Maximum Input Speed
 
-                    short_value = (uint)Math.Round(axis_list[i].default_speed / 0.2, 9);
+                    short_value = (uint)Math.Round(axis_list[i].default_speed / Upload_cmd.speed_unit, 9);
                     output_bytes[2] = (byte)short_value;                   // Default Input Speed
 
                     int inputValue = (-1)* axis_list[i].ccw_limit;
@@ -545,32 +542,32 @@ namespace DalmeVex
                     output_bytes[7] = (byte)(inputValue >> 8);
                     output_bytes[8] = (byte)inputValue;
 
-                    inputValue = (int)Math.Round(axis_list[i].acceleration / 0.167, 9);
+                    inputValue = (int)Math.Round(axis_list[i].acceleration / Upload_cmd.acc_unit, 9);
                     output_bytes[9] = (byte)(inputValue >> 8);           // Acceleration
                     output_bytes[10] = (byte)inputValue;
 
-                    inputValue = (int)Math.Round(axis_list[i].deceleration / 0.167, 9);
+                    inputValue = (int)Math.Round(axis_list[i].deceleration / Upload_cmd.acc_unit, 9);
                     output_bytes[11] = (byte)(inputValue >> 8);           // Deceleration
                     output_bytes[12] = (byte)inputValue;
 
                     //  The next three lines create the address of the axis for the UART to configure
 
-                    input_bytes[0] = 0x3c;  // '<'
+                    input_bytes[0] = Upload_cmd.delimiter_open_byte;
                     input_bytes[1] = (byte)((i + 1) + 48); 
-                    input_bytes[2] = 0x3e;  // '>'
+                    input_bytes[2] = Upload_cmd.delimiter_close_byte;
 
                     // The next line creates the '<' symbol to denote the start of the binary data being transmitted
 
-                    input_bytes[3] = 0x3c;  // '<'
+                    input_bytes[3] = Upload_cmd.delimiter_open_byte;
 
-                    for (int j = 0; j < 13; j++)
+                    for (int j = 0; j < Upload_cmd.axis_upload_msg_len; j++)
                         input_bytes[j + 4] = output_bytes[j];
                     
-                    input_bytes[17] = 0x3e;  // '>'
+                    input_bytes[17] = Upload_cmd.delimiter_close_byte;
 
                     // The next line creates the carriage return (ends the binary data for the UART to decode and process)
 
-                    input_bytes[18] = 0x0d;
+                    input_bytes[18] = Upload_cmd.br;
 
                     port_chars_write(input_bytes, 19);
 
@@ -650,7 +647,7 @@ namespace DalmeVex
                     {
                         upload_serial.seq_ack_received = false;
                         mode = Mode.SeqWait;
-                        port_write("<SEQUP>");
+                        port_write(Upload_cmd.seq_upload_command);
                         Thread.Sleep(2000);
                         if (upload_serial.seq_ack_received)
                         {
@@ -696,7 +693,7 @@ namespace DalmeVex
         }
         private void seq_mode_exit()
         {
-            if (seq_upload_mode == true) port_write("<SEQDN>");
+            if (seq_upload_mode == true) port_write(Upload_cmd.seq_upload_terminate);
             if (upload_serial != null)
             {
                 if (upload_serial.serPort.IsOpen) upload_serial.serPort.Close();
@@ -721,12 +718,12 @@ namespace DalmeVex
                 upload_serial.seq_ack_received = false;
                 for (int i = 0; i < 16; i++)
                 {
-                    byte[] seq_output = new byte[50], seq_input = new byte[50];
+                    byte[] seq_input = new byte[50];
 
                     int seq_index = 5;
                     int length = 0;
 
-                    seq_input[0] = 0x3c;    // '<'
+                    seq_input[0] = Upload_cmd.delimiter_open_byte;
                     seq_input[1] = (byte)seq_int_to_char(i);   // Sequence number 0 to F 
                     seq_input[2] = (byte)seq_list[i].Axis.PadRight(1, '\0')[0];                                // Jog Axis 1 to 8 
                     seq_input[3] = (byte)seq_list[i].Cmd.PadRight(2, '\0')[0];// Jog command, padded like the value when short
@@ -738,15 +735,15 @@ namespace DalmeVex
                         ++seq_index;
                     }
 
-                    for (int j=0; j<(20 - seq_list[i].Value.Length); j++)
+                    for (int j=0; j<(Upload_cmd.seq_msg_value_part_len - seq_list[i].Value.Length); j++)
                     {
                         seq_input[seq_index++] = 0;
                     }
 
-                    seq_input[seq_index++] = 0x3e;  // '>'
+                    seq_input[seq_index++] = Upload_cmd.delimiter_close_byte;
 
                     // Copy to the speed for the sequence
-                    seq_input[seq_index++] = 0x3c;  // '<'
+                    seq_input[seq_index++] = Upload_cmd.delimiter_open_byte;
 
                     string temp_speed = seq_list[i].Speed.ToString("000.00", System.Globalization.CultureInfo.InvariantCulture);
                     length = temp_speed.Length;
@@ -754,8 +751,8 @@ namespace DalmeVex
                     for (int j = 0; j < length; j++)
                         seq_input[seq_index++] = (byte)temp_speed[j];
                     
-                    seq_input[seq_index++] = 0x3e;  // '>'
-                    seq_input[seq_index++] = 0x0d;
+                    seq_input[seq_index++] = Upload_cmd.delimiter_close_byte;
+                    seq_input[seq_index++] = Upload_cmd.br;
 
                     port_chars_write(seq_input, seq_index);
                     

@@ -126,8 +126,8 @@ namespace DalmeVex
             serPort.DataBits = 8;
             serPort.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
             serPort.ErrorReceived += new SerialErrorReceivedEventHandler(ErrorReceivedHandler);
-            headers[0] = 0xd3; // <211>
-            headers[1] = 0xdf; // <223>
+            headers[0] = Upload_cmd.axis_header; // <211>
+            headers[1] = Upload_cmd.axis_header_v2; // <223>
             calling_window = main_win;
         }
 

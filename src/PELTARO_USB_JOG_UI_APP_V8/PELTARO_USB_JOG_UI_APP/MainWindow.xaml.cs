@@ -71,7 +71,7 @@ namespace DalmeVex
                 download_button.IsEnabled = false;
                 upload_button.IsEnabled = false;
 
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < Upload_cmd.num_sequences; i++)
                 {
                     Seq seq = new Seq();
                     seq.Seq_no = i + 1;
@@ -142,10 +142,10 @@ namespace DalmeVex
                                 mode = Mode.AxisWait;
                                 exit_axis_mode_button.IsEnabled = true;
                                 initiate_seq_mode_button.IsEnabled = false;
-                                this.Dispatcher.Invoke((Action)(() =>
+                                this.Dispatcher.Invoke(() =>
                                 {
                                     PELTAROTabs1.SelectedIndex = 1;
-                                }));              
+                                });              
                             }
                             else upload_serial.serPort.Close();
                         }
@@ -253,7 +253,7 @@ namespace DalmeVex
                     sequence_state = (Seq_state)serializer.Deserialize(reader);
                     reader.Close();
                 }
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < Upload_cmd.num_sequences; i++)
                 {
                     seq_list[i].Seq_no = sequence_state.sequences[i].Seq_no;
                     seq_list[i].Axis = sequence_state.sequences[i].Axis;
@@ -318,7 +318,7 @@ namespace DalmeVex
                 // Show save file dialog box
                 bool? result = dlg.ShowDialog();
 
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < Upload_cmd.num_sequences; i++)
                 {
                     sequence_state.sequences[i].Seq_no = seq_list[i].Seq_no;
                     sequence_state.sequences[i].Axis = seq_list[i].Axis;
@@ -356,8 +356,8 @@ namespace DalmeVex
                             filename = filename.Substring(0, pos2);
                         using (FileStream fs = File.OpenWrite(filename + "\\" + seq_filename))
                         {
-                            fs.WriteByte((byte)(0xdf));   // Binary header for sequence file as ß
-                            for (int i = 0; i < 16; i++)
+                            fs.WriteByte(0xdf);   // Binary header for sequence file as ß
+                            for (int i = 0; i < Upload_cmd.num_sequences; i++)
                             {
                                 string seq_char = i.ToString("X");
                                 fs.Write(System.Text.Encoding.ASCII.GetBytes(seq_char), 0, 1);
@@ -369,7 +369,7 @@ namespace DalmeVex
                             }
                             string speed_string = "<Speed>";
                             fs.Write(System.Text.Encoding.ASCII.GetBytes(speed_string), 0, speed_string.Length);
-                            for (int i = 0; i < 16; i++)
+                            for (int i = 0; i < Upload_cmd.num_sequences; i++)
                             {
                                 fs.Write(System.Text.Encoding.ASCII.GetBytes("<"), 0, 1);
                                 decimal d = sequence_state.sequences[i].Speed;
@@ -410,7 +410,7 @@ namespace DalmeVex
                 case (7):
                 case (8):
                 case (9):
-                    rv = (char)((int)seq_number + 48);
+                    rv = (char)(seq_number + Upload_cmd.zero);
                     break;
                 case (10):
                     rv = ('A');
@@ -553,7 +553,7 @@ namespace DalmeVex
                     //  The next three lines create the address of the axis for the UART to configure
 
                     input_bytes[0] = Upload_cmd.delimiter_open_byte;
-                    input_bytes[1] = (byte)((i + 1) + 48); 
+                    input_bytes[1] = (byte)((i + 1) + Upload_cmd.zero); 
                     input_bytes[2] = Upload_cmd.delimiter_close_byte;
 
                     // The next line creates the '<' symbol to denote the start of the binary data being transmitted
@@ -661,10 +661,10 @@ namespace DalmeVex
                             seq_upload_mode = true;
                             mode = Mode.SeqWait;
                             return_to_main_tab_button.IsEnabled = true;
-                            this.Dispatcher.Invoke((Action)(() =>
+                            this.Dispatcher.Invoke(() =>
                             {
                                 PELTAROTabs1.SelectedIndex = 2;
-                            }));              
+                            });              
 
                         }
                         else
@@ -716,7 +716,7 @@ namespace DalmeVex
             if (upload_mode)
             {
                 upload_serial.seq_ack_received = false;
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < Upload_cmd.num_sequences; i++)
                 {
                     byte[] seq_input = new byte[50];
 
@@ -772,7 +772,7 @@ namespace DalmeVex
             if (seq_upload_mode)
             {
                 upload_serial.seq_ack_received = false;
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < Upload_cmd.num_sequences; i++)
                 {
                     String seq_letter = seq_int_to_char(i).ToString();
                     port_write("<S" + seq_letter + ">");  //seq_address: 0-9, A-F (sequence list number)

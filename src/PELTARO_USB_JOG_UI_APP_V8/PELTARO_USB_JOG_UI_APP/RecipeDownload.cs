@@ -177,7 +177,7 @@ namespace DalmeVex
 
                 if (msg_start > 0)
                 {
-                    for (int n = 0; n < 1000; n++)
+                    for (int n = 0; n < rx_chars.Length; n++)
                     {
                         if (n < char_counter - msg_start)
                         {
@@ -191,7 +191,7 @@ namespace DalmeVex
                 }
                 char_counter = char_counter - msg_start;
 
-                if (char_counter >= 1000)
+                if (char_counter >= rx_chars.Length)
                 {
                     char_counter = 0;
                 }
@@ -226,7 +226,6 @@ namespace DalmeVex
                             {
                                 temp_values[k] = result[n][k + 4];
                             }
-                            temp = 0;
                             rx_axis.address = p;        // address or index of the axis
                             temp = (temp_values[0]);
                             rx_axis.min_speed = (temp) * Upload_cmd.speed_unit;
@@ -235,17 +234,13 @@ namespace DalmeVex
                             temp = temp_values[2];
                             rx_axis.default_speed = (temp) * Upload_cmd.speed_unit;
                             //this is different because it is two's complement.
-                            temp = 0;
                             temp = ((temp_values[3] << 16) | (temp_values[4] << 8) | temp_values[5]);
                             rx_axis.ccw_limit = (-1) * temp;
-                            temp = 0;
                             temp = ((temp_values[6] << 16) | (temp_values[7] << 8) | temp_values[8]);
                             rx_axis.cw_limit = (temp);
 
-                            temp = 0;
                             temp = ((temp_values[9] << 8) | (temp_values[10]));
                             rx_axis.acceleration = (temp) * Upload_cmd.acc_unit;
-                            temp = 0;
                             temp = ((temp_values[11] << 8) | (temp_values[12]));
                             rx_axis.deceleration = (temp) * Upload_cmd.acc_unit;
 
@@ -301,7 +296,7 @@ namespace DalmeVex
             }
             if (msg_start > 0)
             {
-                for (int n = 0; n < 1000; n++)
+                for (int n = 0; n < rx_chars.Length; n++)
                 {
                     if (n < char_counter - msg_start)
                     {
@@ -315,7 +310,7 @@ namespace DalmeVex
             }
             char_counter = char_counter - msg_start;
 
-            if (char_counter >= 1000)
+            if (char_counter >= rx_chars.Length)
             {
                 char_counter = 0;
             }

@@ -44,13 +44,7 @@ namespace DalmeVex
         {
             InitializeComponent();
             comboBox.Items.Clear();
-            var ports = SerialPort.GetPortNames();
-            List<String> strings = new List<String>();
-            for (int i = 0; i < ports.Length; i++)
-            {
-                strings.Add(ports[i]);
-            }
-            foreach (String port in strings) comboBox.Items.Add(port);
+            foreach (String port in SerialPort.GetPortNames()) comboBox.Items.Add(port);
             {
 
                 for (int i = 0; i < 8; i++)

@@ -199,13 +199,13 @@ namespace DalmeVex
                     // parse the message received.  Look at the first few bytes it will tell you what went on.
                 int p;
                 int temp;
-                byte ack_seq;
+                byte msg_type;
                 for (int n = 0; n < j; n++)
                 {
                     p = (int)Char.GetNumericValue((char)result[n][1]);  // so far n is the only used value here.  If i end up needing to gather stuff from several HID report messages at once, this will be useful.
 
-                    ack_seq = result[n][1];
-                    switch (ack_seq)
+                    msg_type = result[n][1];
+                    switch (msg_type)
                     {
                         case (Upload_cmd.ack): // successful axis upload ack from transceiver
                             ack_received = true;        // this also works for the seq upload, because the header in all those cases is an ack
